@@ -2092,11 +2092,11 @@ namespace NinjaTrader.NinjaScript.Indicators.GalveVan
 				}
 			}
 
-			// Overnight levels are seeded regardless of the prior-day cutoff whenever they are
-			// set.
-			if (ShowOvernightHigh && overnightHigh != double.MinValue)
+			// Overnight levels are seeded whenever they are set, from the same prior-day cutoff
+			// as the primary pass.
+			if (ShowOvernightHigh && overnightHigh != double.MinValue && calcTime >= lastTradingDayPrior)
 				OvernightHigh[primaryBarsAgo] = overnightHigh;
-			if (ShowOvernightLow && overnightLow != double.MaxValue)
+			if (ShowOvernightLow && overnightLow != double.MaxValue && calcTime >= lastTradingDayPrior)
 				OvernightLow[primaryBarsAgo] = overnightLow;
 		}
 
