@@ -113,12 +113,20 @@ namespace NinjaTrader.Data
 
 		/// <summary>
 		/// Index of the first bar whose time is at or after the given time; the last bar when the time
-		/// is after every bar.
+		/// is after every bar. Bars are in time order, so this is a binary search.
 		/// </summary>
 		public int GetBar(DateTime time)
 		{
-			int index = bars.FindIndex(bar => bar.Time >= time);
-			return index < 0 ? bars.Count - 1 : index;
+			int low = 0, high = bars.Count;
+			while (low < high)
+			{
+				int middle = (low + high) / 2;
+				if (bars[middle].Time < time)
+					low = middle + 1;
+				else
+					high = middle;
+			}
+			return low < bars.Count ? low : bars.Count - 1;
 		}
 
 		internal Bar GetBarAt(int index)
