@@ -463,8 +463,9 @@ namespace NinjaTrader.NinjaScript.Indicators.GalveVan
         }
 		
         /// <summary>
-        /// Start and end of the initial-balance window, placed on the session anchor date. An end
-        /// earlier than the start puts the end on the next date.
+        /// Start and end of the initial-balance window, placed on the session anchor date, or on the
+        /// next date when a session that crosses midnight starts later in the day. An end earlier
+        /// than the start puts the end on the next date.
         /// </summary>
         [Display(ResourceType = typeof(Custom.Resource), Name = "Initial Balance Start Time", GroupName = "NinjaScriptParameters", Order = 170)]
         public TimeSpan IBTimeStart
@@ -515,8 +516,8 @@ namespace NinjaTrader.NinjaScript.Indicators.GalveVan
         }
         
         /// <summary>
-        /// Opening-range window, also anchored to the session anchor date. Only calc bars after the
-        /// start and up to the end widen the range.
+        /// Opening-range window, placed on a date in the same way as the initial-balance window.
+        /// Only calc bars after the start and up to the end widen the range.
         /// </summary>
         [Display(ResourceType = typeof(Custom.Resource), Name = "Open Range Start Time", GroupName = "NinjaScriptParameters", Order = 210)]
         public TimeSpan OpenRangeTimeStart
@@ -1443,16 +1444,17 @@ namespace NinjaTrader.NinjaScript.Indicators.GalveVan
 						: currentSessionAnchor.Date.Add(SessionTimeEnd);
 						
 					// IB and opening-range windows are placed on the session anchor date, not the
-					// bar's own date.
-					startDateTimeIB      = currentSessionAnchor.Date.Add(IBTimeStart);
+					// bar's own date, or on the next date when a session that crosses midnight
+					// starts later in the day than they do.
+					startDateTimeIB      = currentSessionAnchor.Date.Add(IBTimeStart).AddDays(SessionTimeStart > SessionTimeEnd && IBTimeStart < SessionTimeStart ? 1 : 0);
 					endDateTimeIB        = (IBTimeStart > IBTimeEnd)
-						? currentSessionAnchor.Date.Add(IBTimeEnd).AddDays(1)
-						: currentSessionAnchor.Date.Add(IBTimeEnd);
+						? startDateTimeIB.Date.Add(IBTimeEnd).AddDays(1)
+						: startDateTimeIB.Date.Add(IBTimeEnd);
 					
-					startDateTimeOR      = currentSessionAnchor.Date.Add(OpenRangeTimeStart);
+					startDateTimeOR      = currentSessionAnchor.Date.Add(OpenRangeTimeStart).AddDays(SessionTimeStart > SessionTimeEnd && OpenRangeTimeStart < SessionTimeStart ? 1 : 0);
 					endDateTimeOR        = (OpenRangeTimeStart > OpenRangeTimeEnd)
-						? currentSessionAnchor.Date.Add(OpenRangeTimeEnd).AddDays(1)
-						: currentSessionAnchor.Date.Add(OpenRangeTimeEnd);
+						? startDateTimeOR.Date.Add(OpenRangeTimeEnd).AddDays(1)
+						: startDateTimeOR.Date.Add(OpenRangeTimeEnd);
 					
 					lastSessionAnchor    = currentSessionAnchor;
 				}
@@ -1503,15 +1505,15 @@ namespace NinjaTrader.NinjaScript.Indicators.GalveVan
 				}
 
 				// Session reset: Outside session hours
-				if (Time[0] > endDateTimeSession || currentOpen == double.MinValue)
+				if (Time[0] > endDateTimeSession || (currentOpen == double.MinValue && Time[0] <= startDateTimeSession))
 				{
 					// Save prior values on each post-session bar
 					if (currentSessionHigh != double.MinValue && currentSessionLow != double.MaxValue)
 					{
 						// This branch runs on every calc bar after the session end, and also while
-						// the day open is still unset. The copies repeat until the clears below
-						// return the current values to sentinels, after which the set checks stop
-						// further copies.
+						// the day open is still unset before the session. The copies repeat until
+						// the clears below return the current values to sentinels, after which the
+						// set checks stop further copies.
 						priorSessionHigh = currentSessionHigh;
 						priorSessionLow  = currentSessionLow;
 						priorSessionMid  = (currentSessionHigh + currentSessionLow) / 2;
@@ -1692,7 +1694,7 @@ namespace NinjaTrader.NinjaScript.Indicators.GalveVan
 				// DateTime.MinValue unless that option is on.
 				if (primaryCurrentBarTime >= lastTradingDay)
 				{
-					if (ShowOpen)
+					if (ShowOpen && anchorCurrentOpen != Double.MinValue)
 					{
 						if (!PlotCurrentValue || !sameDay)
 							CurrentOpen[0] = anchorCurrentOpen;
@@ -1703,7 +1705,7 @@ namespace NinjaTrader.NinjaScript.Indicators.GalveVan
 						}
 					}
 
-					if (ShowHigh)
+					if (ShowHigh && anchorCurrentHigh != Double.MinValue)
 					{
 						if (!PlotCurrentValue || anchorCurrentHigh != High[0])
 							CurrentHigh[0] = anchorCurrentHigh;
@@ -1714,7 +1716,7 @@ namespace NinjaTrader.NinjaScript.Indicators.GalveVan
 						}
 					}
 
-					if (ShowLow)
+					if (ShowLow && anchorCurrentLow != Double.MaxValue)
 					{
 						if (!PlotCurrentValue || anchorCurrentLow != Low[0])
 							CurrentLow[0] = anchorCurrentLow;
@@ -1725,7 +1727,7 @@ namespace NinjaTrader.NinjaScript.Indicators.GalveVan
 						}
 					}
 
-					if (ShowMid)
+					if (ShowMid && anchorCurrentMid != Double.MinValue)
 					{
 						if (!PlotCurrentValue)
 							CurrentMid[0] = anchorCurrentMid;
@@ -1894,7 +1896,7 @@ namespace NinjaTrader.NinjaScript.Indicators.GalveVan
 						if (ShowOvernightLow)		labelList.Add(new Label { Tag = "LabelOvnLow", Text = "\t " + LblOvnLow, YValue = OvernightLow[0] });
 
 						// Custom Extension Labels
-						if (ShowCustomExtensions)
+						if (ShowCustomExtensions && anchorCurrentIBHigh != Double.MinValue && anchorCurrentIBLow != Double.MaxValue)
 						{
 							double ibRange = anchorCurrentIBHigh - anchorCurrentIBLow;
 							foreach (double factor in customExtensionFactors)

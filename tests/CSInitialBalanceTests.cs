@@ -97,6 +97,16 @@ namespace IndicatorTests
 
 			Assert.Equal(new double?[] { 10, 13, 8, 10.5 }, new[] { indicator.CurrentOpen, indicator.CurrentHigh, indicator.CurrentLow, indicator.CurrentMid }.Select(p => At(p, "20240102 1800")));
 			Assert.Equal(new double?[] { 20, 22, 19, 20.5 }, new[] { indicator.CurrentOpen, indicator.CurrentHigh, indicator.CurrentLow, indicator.CurrentMid }.Select(p => At(p, "20240102 1805")));
+
+			// On a 7-minute chart the bar closing at 18:05 ends with the 18:00 bar, which starts the new day and opens none.
+			Run(new[]
+			{
+				"20240102 175900;11;13;8;12;100",
+				"20240102 180000;12;12;11;11;100",
+				"20240102 180600;20;22;19;21;100"
+			}, i => { i.ShowOpen = i.ShowHigh = i.ShowLow = i.ShowMid = true; i.DayResetTime = new TimeSpan(18, 0, 0); }, BarsPeriodType.Minute, 7);
+
+			Assert.All(new[] { indicator.CurrentOpen, indicator.CurrentHigh, indicator.CurrentLow, indicator.CurrentMid }, p => Assert.Null(At(p, "20240102 1805")));
 		}
 
 		[Fact]
@@ -107,6 +117,7 @@ namespace IndicatorTests
 				"20240102 225900;100;101;99;100;100",
 				"20240102 230100;100;103;100;102;100",
 				"20240102 235900;102;104;101;103;100",
+				"20240103 000000;103;103;102;103;100",
 				"20240103 000100;103;103;98;99;100",
 				"20240103 020100;99;110;90;100;100"
 			}, i => { i.SessionTimeStart = new TimeSpan(23, 0, 0); i.SessionTimeEnd = new TimeSpan(2, 0, 0); });
@@ -115,6 +126,8 @@ namespace IndicatorTests
 			Assert.Equal(103, At(indicator.SessionHigh, "20240102 2305"));
 			Assert.Equal(new double?[] { 104, 98, 100, 101 }, new[] { indicator.SessionHigh, indicator.SessionLow, indicator.SessionOpen, indicator.CurrentSessionMid }.Select(p => At(p, "20240103 0005")));
 			Assert.Null(At(indicator.SessionHigh, "20240103 0205"));
+			// The bar at midnight starts a new day inside the session, which goes on.
+			Assert.Null(At(indicator.PriorSessionHigh, "20240103 0005"));
 		}
 
 		[Fact]
@@ -135,6 +148,11 @@ namespace IndicatorTests
 			Assert.Null(At(indicator.CurrentIBHigh, "20240102 0930"));
 			Assert.Equal(107, At(indicator.CurrentIBHigh, "20240102 0945"));
 			Assert.Equal(98, At(indicator.CurrentIBLow, "20240102 0945"));
+
+			// A session from 18:00 to 16:00 holds the next morning's IB and opening range.
+			Run(DayOne, i => { i.SessionTimeStart = new TimeSpan(18, 0, 0); i.SessionTimeEnd = new TimeSpan(16, 0, 0); i.IBTimeEnd = new TimeSpan(9, 40, 0); });
+
+			Assert.Equal(new double?[] { 107, 98, 105 }, new[] { indicator.CurrentIBHigh, indicator.CurrentIBLow, indicator.OpenRangeHigh }.Select(p => At(p, "20240102 0945")));
 		}
 
 		[Fact]
@@ -161,6 +179,15 @@ namespace IndicatorTests
 				Assert.Equal(new DateTime(2024, 1, 2, 9, 30, 0), line.StartAnchor.Time);
 				Assert.Equal(new DateTime(2024, 1, 2, 9, 45, 0), line.EndAnchor.Time);
 			}
+
+			// After the session the IB is unset, so the extension labels stay where its last bar put them.
+			Run(DayOne.Concat(Evening), i => { i.IBTimeEnd = new TimeSpan(9, 40, 0); i.ShowCustomExtensions = i.ShowTextLabels = true; i.IBExtensionList = "10"; });
+
+			Assert.All(new[] { "LabelIBHighExt10% Extension", "LabelIBLowExt10% Extension" }, tag =>
+			{
+				Assert.True(double.IsFinite(Drawn<Text>(tag).Anchor.Price));
+				Assert.Equal(new DateTime(2024, 1, 2, 9, 45, 0), Drawn<Text>(tag).Anchor.Time);
+			});
 		}
 
 		[Fact]
