@@ -1109,22 +1109,22 @@ namespace NinjaTrader.NinjaScript.Indicators.GalveVan
 				{
 					td = td.AddDays(-1);
 				}
-				DateTime tempTime;
+				DateTime tradingDayBegin;
 				try
 				{
 					// Begin time of that trading day in local time. If the iterator throws,
 					// midnight of the trading day is used instead.
-					tempTime = sessionIterator.GetTradingDayBeginLocal(td);
+					tradingDayBegin = sessionIterator.GetTradingDayBeginLocal(td);
 				}
 				catch
 				{
-					tempTime = td.Date;
+					tradingDayBegin = td.Date;
 				}
 				// Only when the option is on does the cutoff take a real time. DateTime.MinValue
 				// lets every bar pass.
 				if (ShowLastTradingDayOnly)
 				{
-					lastTradingDay = tempTime;
+					lastTradingDay = tradingDayBegin;
 				}
 				else
 				{
@@ -1132,7 +1132,7 @@ namespace NinjaTrader.NinjaScript.Indicators.GalveVan
 				}
 				if (ShowLastTradingDayOnlyPriorDay)
 				{
-					lastTradingDayPrior = tempTime;
+					lastTradingDayPrior = tradingDayBegin;
 				}
 				else
 				{
