@@ -1612,16 +1612,16 @@ namespace NinjaTrader.NinjaScript.Indicators.GalveVan
 				}
 
 				// Time-based primary maps by the calc bar's time; otherwise key by the current primary bar's time.
-				DateTime snapshotSafeTime = PrimaryIsTimeBased()
+				DateTime primaryMapTime = PrimaryIsTimeBased()
 					? Time[0]
 					: (CurrentBars[0] >= 0 ? Times[0][0] : Time[0]);
 				// Time-based primaries are matched by the calc bar's time, while other primaries
 				// are matched to their current bar's time.
-				StoreSnapshotForPrimaryBar(Time[0], snapshotSafeTime);
+				StoreSnapshotForPrimaryBar(Time[0], primaryMapTime);
 
 				// Requires the primary to have processed the mapped bar, so the seeding write
 				// never targets a bar ahead of CurrentBars[0].
-				int currentPrimaryIdx = GetPrimaryBarIndexForCalcUpdate(snapshotSafeTime, true);
+				int currentPrimaryIdx = GetPrimaryBarIndexForCalcUpdate(primaryMapTime, true);
 				// From here on the primary pass is allowed to write plots.
 				calcReady = true;
 
