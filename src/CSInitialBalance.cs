@@ -1375,10 +1375,10 @@ namespace NinjaTrader.NinjaScript.Indicators.GalveVan
 			if (isCalcBip)
 			{
 				// Anchor date of the day that this calc bar belongs to under DayResetTime.
-				DateTime CurrentDayAnchor = GetDayAnchorDate(Time[0]);
+				DateTime currentDayAnchor = GetDayAnchorDate(Time[0]);
 			
 				// reset day-based anchors 
-				if (CurrentDayAnchor != lastDayAnchor)
+				if (currentDayAnchor != lastDayAnchor)
 				{
 					// Explicitly save Day High/Low to Prior values at rollover
 					// This ensures they're available even if the session-based logic
@@ -1399,9 +1399,9 @@ namespace NinjaTrader.NinjaScript.Indicators.GalveVan
 					
 					// The new day runs from the anchor date plus the reset time to the same time
 					// on the next date.
-					startDateTimeDay  = CurrentDayAnchor.Date.Add(DayResetTime);
+					startDateTimeDay  = currentDayAnchor.Date.Add(DayResetTime);
 					endDateTimeDay    = startDateTimeDay.AddDays(1); 
-					lastDayAnchor = CurrentDayAnchor;
+					lastDayAnchor = currentDayAnchor;
 				}
 				
 				// update day OHL 
